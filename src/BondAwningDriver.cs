@@ -10,7 +10,6 @@ using Crestron.RAD.Common;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Interfaces.ExtensionDevice;
-using Crestron.RAD.Common.Transport;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using Newtonsoft.Json.Linq;
 using System.Globalization;

@@ -1,7 +1,5 @@
 using System;
 using Crestron.RAD.Common.BasicDriver;
-using Crestron.RAD.Common.I_O;
-using Crestron.RAD.Common.Transport;
 using Newtonsoft.Json.Linq;
 
 namespace ExtensionDevice_SOLVADOR_BondAwning
@@ -20,27 +18,4 @@ namespace ExtensionDevice_SOLVADOR_BondAwning
 				(status=="trial"&&expiry.HasValue&&now<expiry.Value));
 		}
 	}
-
-    sealed class BondTransport : ATransport
-    {
-        protected override IConnectionStateEvents CreateConnectionEvents()
-        {return new ConnectionStateEvents();}
-    }
-
-    /// <summary>
-    /// Only forwards driver setting changes to the callback; received data is ignored because the
-    /// bridge is reached over HTTP instead.
-    /// </summary>
-    sealed class BondProtocol : ABaseDriverProtocol
-    {
-        readonly Action<string,string> changed;
-
-        public BondProtocol(object transport,Guid id,Action<string,string> changed)
-            :base(transport,id){this.changed=changed;}
-
-        protected override void OnDriverPropertyValueChanged(string key,string value)
-        {if(changed!=null)changed(key,value);}
-
-        protected override void OnRxData(RawEventArgs e){}
-    }
 }

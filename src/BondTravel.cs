@@ -1,6 +1,6 @@
 using System;
 
-namespace ExtensionDevice_SOLVADOR_BondAwning {
+namespace ExtensionDevice_SOLVADOR_BondAwning.PositionEstimate {
     static class BondActions {
         public static string Normalize(string value) {
             string v = (value ?? "").Trim().ToLowerInvariant();
