@@ -145,6 +145,7 @@ namespace ExtensionDevice_SOLVADOR_BondAwning
             }
             // A zero or negative duration marks the move complete at once.
             status=command=="Stop"?"Stopped":(command=="Extend"?"Open":"Closed");
+            next=direction=="Extend"?"Retract":"Extend";
         }
         /// <summary>
         /// Also bumps the revision so outstanding callbacks are discarded.

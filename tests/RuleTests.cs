@@ -55,6 +55,7 @@ namespace ExtensionDevice_SOLVADOR_BondAwning.Tests
             travel.Begin("Retract");
             travel.Accepted(travel.Revision,"Retract",0,0);
             Assert.Equal("Closed",travel.Status(0));
+            Assert.Equal("Extend",travel.Next(0));
         }
 
         [Fact]
