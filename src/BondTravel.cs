@@ -70,22 +70,21 @@ namespace ExtensionDevice_SOLVADOR_BondAwning.PositionEstimate {
             changed = DateTime.UtcNow;
         }
 
-        public void Begin(string c) {
-            double now = Fraction();
+        public void Begin(string command) {
             // When a move was in progress, its current estimate is frozen as the starting point.
-            if (last == "Extend" || last == "Retract") position = now;
-            Revision++; pending = c; changed = DateTime.UtcNow;
+            if (last == "Extend" || last == "Retract") position = Fraction();
+            Revision++; pending = command; changed = DateTime.UtcNow;
         }
 
-        public void Accepted(int r, string c, long e, int seconds) {
-            if (r != Revision || c != pending) return;
+        public void Accepted(int revision, string command, long elapsed, int seconds) {
+            if (revision != Revision || command != pending) return;
             // With no travel time the covering is treated as having reached the end at once, e.g.
             // Extend gives position 1.
             if (seconds <= 0) {
-                last = c; pending = null; position = c == "Extend" ? 1.0 : 0.0;
+                last = command; pending = null; position = command == "Extend" ? 1.0 : 0.0;
                 changed = DateTime.UtcNow;
             } else {
-                last = c; pending = null; position = Fraction();
+                last = command; pending = null; position = Fraction();
                 changed = DateTime.UtcNow;
                 // The extra bump stops a late Failed for the same command from wiping the
                 // now-running estimate.
@@ -93,8 +92,8 @@ namespace ExtensionDevice_SOLVADOR_BondAwning.PositionEstimate {
             }
         }
 
-        public void Failed(int r) {
-            if (r == Revision) {
+        public void Failed(int revision) {
+            if (revision == Revision) {
                 Revision++; last = "Stop"; pending = null; position = null;
                 changed = DateTime.UtcNow;
             }
